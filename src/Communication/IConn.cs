@@ -1,0 +1,3 @@
+namespace Communication {
+    public class IConn { }
+}
