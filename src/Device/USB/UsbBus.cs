@@ -143,7 +143,7 @@ namespace Device.USB {
         /// descriptors in the same buffer.
         /// </summary>
         private void enumerateAllDescriptors(IntPtr hUsbDevice) {
-            UsbIoCtl.USB_DESCRIPTOR_REQUEST descriptorRequest = getDescriptorRequest(UsbSpec.USB_CONFIGURATION_DESCRIPTOR_TYPE, 0);
+            UsbIoCtl.USB_DESCRIPTOR_REQUEST descriptorRequest = getDescriptorRequest(UsbIoCtl.USB_CONFIGURATION_DESCRIPTOR_TYPE, 0);
             IntPtr ptrDescriptorRequest = allocDescriptorRequestBuffer(ref descriptorRequest);
 
             int bytesReturned = 0;
@@ -153,7 +153,7 @@ namespace Device.USB {
                     ptrDescriptorRequest, DESCRIPTOR_REQUEST_BUFFER_SIZE, out bytesReturned, IntPtr.Zero)) {
                 // The descriptor data starts directly after the request header in the shared
                 // buffer.
-                IntPtr ptrConfigurationDescriptor = new IntPtr(ptrDescriptorRequest.ToInt32() + Marshal.SizeOf(descriptorRequest));
+                IntPtr ptrConfigurationDescriptor = new IntPtr(ptrDescriptorRequest.ToInt64() + Marshal.SizeOf(descriptorRequest));
                 enumerateConfigurationDescriptor(ptrConfigurationDescriptor);
             }
             freeDescriptorRequestBuffer(ptrDescriptorRequest);
@@ -163,7 +163,7 @@ namespace Device.USB {
             UsbSpec.USB_CONFIGURATION_DESCRIPTOR configurationDescriptor =  (UsbSpec.USB_CONFIGURATION_DESCRIPTOR) Marshal.PtrToStructure(ptrConfigurationDescriptor, typeof(UsbSpec.USB_CONFIGURATION_DESCRIPTOR));
             mConfigurationDescriptor = new List<UsbSpec.USB_CONFIGURATION_DESCRIPTOR>();
             mConfigurationDescriptor.Add(configurationDescriptor);
-            ptrConfigurationDescriptor = (IntPtr)((int)ptrConfigurationDescriptor + Marshal.SizeOf(configurationDescriptor) - 1);
+            ptrConfigurationDescriptor = (IntPtr)((long)ptrConfigurationDescriptor + Marshal.SizeOf(configurationDescriptor) - 1);
 
             enumerateInterfaceDescriptors(ref ptrConfigurationDescriptor, configurationDescriptor.bNumInterfaces);
         }
@@ -174,7 +174,7 @@ namespace Device.USB {
                 UsbSpec.USB_INTERFACE_DESCRIPTOR interfaceDescriptor = new UsbSpec.USB_INTERFACE_DESCRIPTOR();
                 interfaceDescriptor = (UsbSpec.USB_INTERFACE_DESCRIPTOR) Marshal.PtrToStructure(ptrInterfaceDescriptor, typeof(UsbSpec.USB_INTERFACE_DESCRIPTOR));
                 mInterfaceDescriptor.Add(interfaceDescriptor);
-                ptrInterfaceDescriptor = (IntPtr)((int)ptrInterfaceDescriptor + Marshal.SizeOf(interfaceDescriptor));
+                ptrInterfaceDescriptor = (IntPtr)((long)ptrInterfaceDescriptor + Marshal.SizeOf(interfaceDescriptor));
 
                 // Class 3 is HID; its HID descriptor sits between the interface and its endpoints,
                 // so it must be consumed first.
@@ -194,7 +194,7 @@ namespace Device.USB {
                 UsbSpec.USB_ENDPOINT_DESCRIPTOR endPointDescriptor = new UsbSpec.USB_ENDPOINT_DESCRIPTOR();
                 endPointDescriptor = (UsbSpec.USB_ENDPOINT_DESCRIPTOR) Marshal.PtrToStructure(ptrEndPointDescriptor, typeof(UsbSpec.USB_ENDPOINT_DESCRIPTOR));
                 mEndpointDescriptor.Add(endPointDescriptor);
-                ptrEndPointDescriptor = (IntPtr)((int)ptrEndPointDescriptor + Marshal.SizeOf(endPointDescriptor) - 1);
+                ptrEndPointDescriptor = (IntPtr)((long)ptrEndPointDescriptor + Marshal.SizeOf(endPointDescriptor) - 1);
             }
         }
 
@@ -204,7 +204,7 @@ namespace Device.USB {
                 HidApi.HID_DESCRIPTOR hidDescriptor = new HidApi.HID_DESCRIPTOR();
                 hidDescriptor = (HidApi.HID_DESCRIPTOR) Marshal.PtrToStructure(ptrHidDescriptor, typeof(HidApi.HID_DESCRIPTOR));
                 mHidDescriptor.Add(hidDescriptor);
-                ptrHidDescriptor = (IntPtr)((int)ptrHidDescriptor + Marshal.SizeOf(hidDescriptor));
+                ptrHidDescriptor = (IntPtr)((long)ptrHidDescriptor + Marshal.SizeOf(hidDescriptor));
             }
         }
 
@@ -229,7 +229,7 @@ namespace Device.USB {
             Marshal.StructureToPtr(nodeName, ptrUsbDriverName, true);
 
             bool success = NativeApi.WinApi.DeviceIoControl(hUsbDevice,
-                NativeApi.WinApi.IOCTL_USB_GET_NODE_CONNECTION_DRIVERKEY_NAME,
+                UsbIoCtl.IOCTL_USB_GET_NODE_CONNECTION_DRIVERKEY_NAME,
                 ptrUsbDriverName, nBytes,
                 ptrUsbDriverName, nBytes,
                 out nBytesReturned,
@@ -246,16 +246,16 @@ namespace Device.USB {
 
         private string getStringFromStringDescriptor(IntPtr hUsbDevice, int index) {
             string value = string.Empty;
-            UsbIoCtl.USB_DESCRIPTOR_REQUEST stringDescRequest = getDescriptorRequest(UsbSpec.USB_STRING_DESCRIPTOR_TYPE, index);
+            UsbIoCtl.USB_DESCRIPTOR_REQUEST stringDescRequest = getDescriptorRequest(UsbIoCtl.USB_STRING_DESCRIPTOR_TYPE, index);
             IntPtr ptrDescriptorRequest = allocDescriptorRequestBuffer(ref stringDescRequest);
             
             int bytesReturned = 0;
 
             if (NativeApi.WinApi.DeviceIoControl(hUsbDevice, 
-                    NativeApi.WinApi.IOCTL_USB_GET_DESCRIPTOR_FROM_NODE_CONNECTION,
+                    UsbIoCtl.IOCTL_USB_GET_DESCRIPTOR_FROM_NODE_CONNECTION,
                     ptrDescriptorRequest, DESCRIPTOR_REQUEST_BUFFER_SIZE,
                     ptrDescriptorRequest, DESCRIPTOR_REQUEST_BUFFER_SIZE, out bytesReturned, IntPtr.Zero)) {
-                IntPtr ptrConfigurationDescriptor = new IntPtr(ptrDescriptorRequest.ToInt32() + Marshal.SizeOf(stringDescRequest));
+                IntPtr ptrConfigurationDescriptor = new IntPtr(ptrDescriptorRequest.ToInt64() + Marshal.SizeOf(stringDescRequest));
                 UsbIoCtl.USB_STRING_DESCRIPTOR stringDescriptor = (UsbIoCtl.USB_STRING_DESCRIPTOR)Marshal.PtrToStructure(ptrConfigurationDescriptor, typeof(UsbIoCtl.USB_STRING_DESCRIPTOR));
                 value = stringDescriptor.bString;
             }
