@@ -62,7 +62,9 @@ namespace SetConnection.UI
         private void initPrintDocument()
         {
             printDoc = new PrintDocument();
+            printDoc.BeginPrint += new PrintEventHandler(eventBeginPrint);
             printDoc.PrintPage += new PrintPageEventHandler(eventPrintPage);
+            printDoc.EndPrint += new PrintEventHandler(eventEndPrint);
         }
 
         private void eventBeginPrint(Object sender, PrintEventArgs e)
