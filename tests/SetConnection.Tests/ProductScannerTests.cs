@@ -12,7 +12,7 @@ namespace SetConnection.Tests
         /// <summary>
         /// Points the USB stand-in at a device list written from the given lines.
         /// </summary>
-        public static void useDevices(params string[] lines)
+        internal static void useDevices(params string[] lines)
         {
             string path = Path.Combine(Path.GetTempPath(), "SetConnection.Tests.devices.txt");
             File.WriteAllLines(path, lines);
