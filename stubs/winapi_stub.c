@@ -408,36 +408,31 @@ BOOL DeviceIoControl(void *h, DWORD code, void *in, DWORD in_size, void *out_buf
     return fail(ERROR_INVALID_FUNCTION);
 }
 
-BOOL ReadFile(void *h, void *buffer, DWORD size, DWORD *read_count, void *overlapped)
+/* ReadFile and WriteFile: one read or write on the port's file, the count it moved in *count. */
+static BOOL transfer(void *h, void *buffer, DWORD size, DWORD *count, int writing)
 {
     int fd = serial_fd(h);
     ssize_t n;
-    *read_count = 0;
+    *count = 0;
     if (fd < 0) {
         return fail(ERROR_INVALID_HANDLE);
     }
-    n = read(fd, buffer, size);
+    n = writing ? write(fd, buffer, size) : read(fd, buffer, size);
     if (n < 0) {
         return fail((DWORD)errno);
     }
-    *read_count = (DWORD)n;
+    *count = (DWORD)n;
     return TRUE;
+}
+
+BOOL ReadFile(void *h, void *buffer, DWORD size, DWORD *read_count, void *overlapped)
+{
+    return transfer(h, buffer, size, read_count, 0);
 }
 
 BOOL WriteFile(void *h, const void *buffer, DWORD size, DWORD *written, void *overlapped)
 {
-    int fd = serial_fd(h);
-    ssize_t n;
-    *written = 0;
-    if (fd < 0) {
-        return fail(ERROR_INVALID_HANDLE);
-    }
-    n = write(fd, buffer, size);
-    if (n < 0) {
-        return fail((DWORD)errno);
-    }
-    *written = (DWORD)n;
-    return TRUE;
+    return transfer(h, (void *)buffer, size, written, 1);
 }
 
 /* Modem lines and queue sizes mean nothing to a file or pty: these succeed on an open port. */
