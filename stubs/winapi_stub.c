@@ -7,7 +7,8 @@
  * SetupDiGetClassDevs (so at each scan), from the text file named by USB_DEVICES, one a line:
  *   port path;VID;PID;class;product string;MAC
  * e.g. "2.3;0745;0326;00;36XX BT Adapter;00D0175A002A" is port 3 of the hub on root port 2.
- * VID, PID and class are hex; class 09 is a hub; the MAC (string descriptor 4) may be empty.
+ * VID, PID and class are hex; class 09 is a hub, class 03 has a HID interface; the MAC (string
+ * descriptor 4) may be empty.
  * Blank lines and lines starting with # are skipped.
  *
  * Serial ports: CreateFile of \\.\COMn opens the file or pty named COMn in the folder named by
@@ -300,6 +301,14 @@ static BOOL get_descriptor(const struct device *d, const unsigned char *in, unsi
         9, 4, 0, 0, 2, 0xFF, 0, 0, 0,
         7, 5, 0x81, 2, 64, 0, 0,
         7, 5, 0x02, 2, 64, 0, 0};
+    /* for class 03: one HID interface (no subclass), its HID descriptor and an interrupt IN endpoint */
+    static const unsigned char hid_configuration[34] = {
+        9, 2, 34, 0, 1, 1, 0, 0x80, 50,
+        9, 4, 0, 0, 1, 3, 0, 0, 0,
+        9, 0x21, 0x11, 0x01, 0, 1, 0x22, 63, 0,
+        7, 5, 0x81, 3, 8, 0, 10};
+    const unsigned char *config = d->cls == 0x03 ? hid_configuration : configuration;
+    DWORD config_size = d->cls == 0x03 ? sizeof hid_configuration : sizeof configuration;
     int type = in[7];  /* wValue: descriptor type in the high byte, index in the low */
     int index = in[6];
     unsigned char *data = out + DESCRIPTOR_REQUEST_SIZE;
@@ -308,11 +317,11 @@ static BOOL get_descriptor(const struct device *d, const unsigned char *in, unsi
     const char *text = NULL;
 
     if (type == 2) {
-        if (room < sizeof configuration) {
+        if (room < config_size) {
             return fail(ERROR_INSUFFICIENT_BUFFER);
         }
-        memcpy(data, configuration, sizeof configuration);
-        *returned = DESCRIPTOR_REQUEST_SIZE + sizeof configuration;
+        memcpy(data, config, config_size);
+        *returned = DESCRIPTOR_REQUEST_SIZE + config_size;
         return TRUE;
     }
     snprintf(serial, sizeof serial, "PORT%s", d->path);

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using Device.USB;
+using NativeApi;
 using SetConnection.TalvaVel;
 using SetConnection.TalvaVel.BtAdapter;
 using Xunit;
@@ -40,6 +43,22 @@ namespace SetConnection.Tests
             useDevices("2;0745;0326;00;36XX BT Adapter;00D017590100");
             scanner.scanDevice();
             Assert.Equal("88686471166254,BN7000256", ((BaseAdapter)scanner.Products.Single()).ConnectionString);
+        }
+
+        [Fact]
+        public void ReadsTheHidDescriptorOfAHidInterface()
+        {
+            useDevices("1;046D;C52B;03;USB Receiver;", "2;0745;0326;00;36XX BT Adapter;00D0175A0001");
+            UsbBus bus = new UsbBus();
+            Assert.Equal(new[] { true, false }, bus.Controllers[0].Hubs[0].Devices.Select(d => d.isHid()));
+
+            // The HID descriptor is 9 bytes on the wire, its report length at offset 7.
+            byte[] wire = { 9, 0x21, 0x11, 0x01, 0, 1, 0x22, 0x3F, 0x01 };
+            GCHandle pinned = GCHandle.Alloc(wire, GCHandleType.Pinned);
+            HidApi.HID_DESCRIPTOR hid = (HidApi.HID_DESCRIPTOR)Marshal.PtrToStructure(pinned.AddrOfPinnedObject(), typeof(HidApi.HID_DESCRIPTOR));
+            pinned.Free();
+            Assert.Equal(9, Marshal.SizeOf(hid));
+            Assert.Equal(0x13F, hid.hid_desclist.wReportLength);
         }
     }
 }

@@ -179,7 +179,7 @@ namespace Device.USB {
                 // Class 3 is HID; its HID descriptor sits between the interface and its endpoints,
                 // so it must be consumed first.
                 if (interfaceDescriptor.bInterfaceClass == 3) {
-                    enumerateHidDescriptors(ref ptrInterfaceDescriptor, interfaceDescriptor.bInterfaceSubClass);
+                    enumerateHidDescriptors(ref ptrInterfaceDescriptor, 1);
                 }
                 enumerateEndPointDescriptors(ref ptrInterfaceDescriptor, interfaceDescriptor.bNumEndpoints);
             }
