@@ -51,13 +51,16 @@ namespace Communication.Serial {
 
         /// <summary>
         /// Data lands in buffer at offset, which must have room for numberOfBytes; throws when the
-        /// port is not open.
+        /// port is not open or the read fails.
         /// </summary>
         public int read(ref byte[] buffer, int offset, int numberOfBytes) {
             int numberOfBytesRead = -1;
             byte[] reader = new byte[numberOfBytes];
             if (NativeApi.WinApi.isValidHandle(hComm)) {
-                NativeApi.WinApi.ReadFile(hComm, reader, numberOfBytes, ref numberOfBytesRead, IntPtr.Zero);
+                if (!NativeApi.WinApi.ReadFile(hComm, reader, numberOfBytes, ref numberOfBytesRead, IntPtr.Zero)) {
+                    string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
+                    throw (new System.ApplicationException(message));
+                }
                 Array.Copy(reader, 0, buffer, offset, numberOfBytesRead);
             } else {
                 string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
@@ -67,12 +70,16 @@ namespace Communication.Serial {
         }
 
         /// <summary>
-        /// Writes the whole buffer in one call and returns the count the system reports.
+        /// Writes the whole buffer in one call and returns the count the system reports; throws
+        /// when the port is not open or the write fails.
         /// </summary>
         public int write(byte[] buffer) {
             int numberOfBytesWritten = 0;
             if (NativeApi.WinApi.isValidHandle(hComm)) {
-                NativeApi.WinApi.WriteFile(hComm, buffer, buffer.Length, ref numberOfBytesWritten, IntPtr.Zero);
+                if (!NativeApi.WinApi.WriteFile(hComm, buffer, buffer.Length, ref numberOfBytesWritten, IntPtr.Zero)) {
+                    string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
+                    throw (new System.ApplicationException(message));
+                }
             } else {
                 string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
                 throw (new System.ApplicationException(message));
@@ -81,7 +88,7 @@ namespace Communication.Serial {
         }
 
         /// <summary>
-        /// State is set from a zeroed DCB with only its length filled; on failure the port is
+        /// State is set from the port's current DCB, read with GetCommState; on failure the port is
         /// closed before throwing.
         /// </summary>
         private void setup() {
@@ -91,12 +98,13 @@ namespace Communication.Serial {
 
             NativeApi.WinApi.DCB dcb = new NativeApi.WinApi.DCB();
             dcb.DCBLength = (uint) Marshal.SizeOf(dcb);
+            NativeApi.WinApi.GetCommState(hComm, ref dcb);
 
             // SetCommState returns zero on failure.
             bool ret = (NativeApi.WinApi.SetCommState(hComm, ref dcb) == 0) ? false : true;
             if (!ret) {
-                close();
                 string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
+                close();
                 throw (new System.ApplicationException(message));
             }
 
