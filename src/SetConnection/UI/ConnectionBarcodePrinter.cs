@@ -47,6 +47,7 @@ namespace SetConnection.UI
                 printPreviewDialog.Document = printDoc;
 
                 DialogResult result = printPreviewDialog.ShowDialog();
+                printPreviewDialog.Dispose();
                 // Only a confirmed preview prints; closing it prints nothing.
                 if (result == DialogResult.OK || result == DialogResult.Yes)
                 {
