@@ -457,7 +457,7 @@ BOOL SetupComm(void *h, DWORD in_queue, DWORD out_queue)
 
 /* The port's state as a DCB (after its length): a tty's speed and character size, 9600 and 8 for
  * a plain file; binary mode, no parity, one stop bit. */
-int GetCommState(void *h, unsigned char *dcb)
+BOOL GetCommState(void *h, unsigned char *dcb)
 {
     static const speed_t codes[] = {B1200, B2400, B4800, B9600, B19200, B38400, B57600, B115200};
     static const DWORD bauds[] = {1200, 2400, 4800, 9600, 19200, 38400, 57600, 115200};
@@ -465,43 +465,42 @@ int GetCommState(void *h, unsigned char *dcb)
     struct termios settings;
     DWORD baud = 9600, binary = 1;
     if (fd < 0) {
-        fail(ERROR_INVALID_HANDLE);
-        return 0;
+        return fail(ERROR_INVALID_HANDLE);
     }
     memset(dcb + 4, 0, 24);
     dcb[18] = 8; /* ByteSize */
     if (tcgetattr(fd, &settings) == 0) {
         for (int i = 0; i < 8; i++) {
-            baud = cfgetospeed(&settings) == codes[i] ? bauds[i] : baud;
+            if (cfgetospeed(&settings) == codes[i]) {
+                baud = bauds[i];
+            }
         }
         dcb[18] = (settings.c_cflag & CSIZE) == CS7 ? 7 : (settings.c_cflag & CSIZE) == CS6 ? 6 : 8;
     }
     memcpy(dcb + 4, &baud, 4);
     memcpy(dcb + 8, &binary, 4); /* fBinary */
-    return 1;
+    return TRUE;
 }
 
 /* As Windows does, a baud rate of 0 or a byte size outside 5 to 8 is refused. A tty is put in raw
  * mode, so bytes pass unchanged; the DCB's other settings are not applied. */
-int SetCommState(void *h, unsigned char *dcb)
+BOOL SetCommState(void *h, unsigned char *dcb)
 {
     int fd = serial_fd(h);
     struct termios settings;
     DWORD baud;
     if (fd < 0) {
-        fail(ERROR_INVALID_HANDLE);
-        return 0;
+        return fail(ERROR_INVALID_HANDLE);
     }
     memcpy(&baud, dcb + 4, 4);
     if (baud == 0 || dcb[18] < 5 || dcb[18] > 8) {
-        fail(ERROR_INVALID_PARAMETER);
-        return 0;
+        return fail(ERROR_INVALID_PARAMETER);
     }
     if (tcgetattr(fd, &settings) == 0) {
         cfmakeraw(&settings);
         tcsetattr(fd, TCSANOW, &settings);
     }
-    return 1;
+    return TRUE;
 }
 
 BOOL ClearCommError(void *h, DWORD *errors, void *comstat)
