@@ -17,7 +17,7 @@ namespace NativeApi
         public const int IOCTL_USB_GET_NODE_CONNECTION_INFORMATION_EX = 0x220448; 
 
         #endregion
-        #region DEscriptor Type
+        #region Descriptor Type
         /// <summary>
         /// These and the USB_*_DESCRIPTOR_TYPE constants below have the same values under two
         /// names.
@@ -217,8 +217,8 @@ namespace NativeApi
         CDCDataInterface = 0x0A,
         SmartCardInterface = 0x0B,
         ContentSecurityInterface = 0x0D,
-        VidioInterface = 0x0E,
-        PersonalHeathcareInterface = 0x0F,
+        VideoInterface = 0x0E,
+        PersonalHealthcareInterface = 0x0F,
         DiagnosticDeviceBoth = 0xDC,
         WirelessControllerInterface = 0xE0,
         MiscellaneousBoth = 0xEF,

@@ -108,12 +108,12 @@ namespace Device.USB
         private string getDeviceProperty(IntPtr hDevInfo, ref SetupApi.SP_DEVINFO_DATA deviceInfoData, int propId)
         {
             string res = string.Empty;
-            int propReturnLenth = 0;
+            int propReturnLength = 0;
             int regDataType = 0;
             // Fixed 1000-byte buffer. A longer property makes the call fail, and the result is
             // then an empty string.
             IntPtr propBuffer = Marshal.AllocHGlobal(1000);
-            if (SetupApi.SetupDiGetDeviceRegistryProperty(hDevInfo, ref deviceInfoData, propId, ref regDataType, propBuffer, 1000, ref propReturnLenth))
+            if (SetupApi.SetupDiGetDeviceRegistryProperty(hDevInfo, ref deviceInfoData, propId, ref regDataType, propBuffer, 1000, ref propReturnLength))
             {
                 res = Marshal.PtrToStringAuto(propBuffer);
             }

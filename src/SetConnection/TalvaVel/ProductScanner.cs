@@ -28,7 +28,7 @@ namespace SetConnection.TalvaVel {
             if (devices.Count > 0) {
                 foreach (UsbDevice device in devices) {
                     try {
-                        addProducs(device);
+                        addProducts(device);
                     } catch(System.Exception e) {
                         System.Console.WriteLine(e.Message);
                     }
@@ -53,7 +53,7 @@ namespace SetConnection.TalvaVel {
         /// <summary>
         /// Devices whose product string matches neither prefix are ignored.
         /// </summary>
-        private void addProducs(UsbDevice usbDevice) {
+        private void addProducts(UsbDevice usbDevice) {
             string productDesc = usbDevice.Product;
             if (productDesc.StartsWith(DESCRIPTION_PREFIX_36XX_BTADAPTER)) {
                 add36XXBtAdapter(usbDevice);

@@ -8,7 +8,7 @@ namespace SetConnection.TalvaVel.BtAdapter {
     public class SnMacConverter {
         private static readonly int SN_TOTAL_LENGTH  = 9;
         private static readonly int SN_YEAR_INDEX    = 2;
-        private static readonly int SN_SEQUECE_INDEX = 3;
+        private static readonly int SN_SEQUENCE_INDEX = 3;
 
         private string mSnPrefix;
         private byte[] mMacYearTbl;
@@ -30,7 +30,7 @@ namespace SetConnection.TalvaVel.BtAdapter {
             // A non-digit gives -1 and a later index error; digits index the 10-entry year tables.
             int year   = (int) Char.GetNumericValue(sn[SN_YEAR_INDEX]);
             // A sequence above 65535 loses its high bits in the Mac setter.
-            uint seq   = Convert.ToUInt32(sn.Substring(SN_SEQUECE_INDEX));
+            uint seq   = Convert.ToUInt32(sn.Substring(SN_SEQUENCE_INDEX));
             Mac mac    = new Mac();
             mac.Year   = mMacYearTbl[year];
             mac.Sequence = seq;
