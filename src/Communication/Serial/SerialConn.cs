@@ -9,11 +9,11 @@ namespace Communication.Serial {
     /// </summary>
     public class SerialConn : IConn {
         private static readonly string DEVICE_PATH_PREFIX = @"\\.\";
-        private string portNumber;
+        private string portName;
         private IntPtr hComm;
 
-        public SerialConn(string portNumber) {
-            this.portNumber = portNumber;
+        public SerialConn(string portName) {
+            this.portName = portName;
             hComm = NativeApi.WinApi.resetHandle();
         }
 
@@ -21,7 +21,7 @@ namespace Communication.Serial {
         /// Opens exclusively for read and write; failure throws with the Win32 error text.
         /// </summary>
         public void open() {
-            hComm = NativeApi.WinApi.CreateFile(DEVICE_PATH_PREFIX + portNumber, 
+            hComm = NativeApi.WinApi.CreateFile(DEVICE_PATH_PREFIX + portName, 
                                                 (uint)(NativeApi.WinApi.DesiredAccess.GENERIC_READ | NativeApi.WinApi.DesiredAccess.GENERIC_WRITE), 
                                                 0,
                                                 IntPtr.Zero,

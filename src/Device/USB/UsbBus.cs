@@ -198,9 +198,9 @@ namespace Device.USB {
             }
         }
 
-        private void enumerateHidDescriptors(ref IntPtr ptrHidDescriptor, int numberOfHidInterfaces) {
+        private void enumerateHidDescriptors(ref IntPtr ptrHidDescriptor, int numberOfHidDescriptors) {
             mHidDescriptor = new List<HidApi.HID_DESCRIPTOR>();
-            for (int i=0; i<numberOfHidInterfaces; i++) {
+            for (int i=0; i<numberOfHidDescriptors; i++) {
                 HidApi.HID_DESCRIPTOR hidDescriptor = new HidApi.HID_DESCRIPTOR();
                 hidDescriptor = (HidApi.HID_DESCRIPTOR) Marshal.PtrToStructure(ptrHidDescriptor, typeof(HidApi.HID_DESCRIPTOR));
                 mHidDescriptor.Add(hidDescriptor);
@@ -255,8 +255,8 @@ namespace Device.USB {
                     UsbIoCtl.IOCTL_USB_GET_DESCRIPTOR_FROM_NODE_CONNECTION,
                     ptrDescriptorRequest, DESCRIPTOR_REQUEST_BUFFER_SIZE,
                     ptrDescriptorRequest, DESCRIPTOR_REQUEST_BUFFER_SIZE, out bytesReturned, IntPtr.Zero)) {
-                IntPtr ptrConfigurationDescriptor = new IntPtr(ptrDescriptorRequest.ToInt64() + Marshal.SizeOf(stringDescRequest));
-                UsbIoCtl.USB_STRING_DESCRIPTOR stringDescriptor = (UsbIoCtl.USB_STRING_DESCRIPTOR)Marshal.PtrToStructure(ptrConfigurationDescriptor, typeof(UsbIoCtl.USB_STRING_DESCRIPTOR));
+                IntPtr ptrStringDescriptor = new IntPtr(ptrDescriptorRequest.ToInt64() + Marshal.SizeOf(stringDescRequest));
+                UsbIoCtl.USB_STRING_DESCRIPTOR stringDescriptor = (UsbIoCtl.USB_STRING_DESCRIPTOR)Marshal.PtrToStructure(ptrStringDescriptor, typeof(UsbIoCtl.USB_STRING_DESCRIPTOR));
                 value = stringDescriptor.bString;
             }
 
