@@ -176,9 +176,9 @@ namespace Device.USB {
                 mInterfaceDescriptor.Add(interfaceDescriptor);
                 ptrInterfaceDescriptor = (IntPtr)((long)ptrInterfaceDescriptor + Marshal.SizeOf(interfaceDescriptor));
 
-                // Class 3 is HID; its HID descriptor sits between the interface and its endpoints,
-                // so it must be consumed first.
-                if (interfaceDescriptor.bInterfaceClass == 3) {
+                // A HID interface's HID descriptor sits between the interface and its endpoints, so
+                // it must be consumed first.
+                if (interfaceDescriptor.bInterfaceClass == (byte)UsbSpec.USB_DEVICE_CLASS.USB_DEVICE_CLASS_HUMAN_INTERFACE) {
                     enumerateHidDescriptors(ref ptrInterfaceDescriptor, 1);
                 }
                 enumerateEndPointDescriptors(ref ptrInterfaceDescriptor, interfaceDescriptor.bNumEndpoints);
@@ -282,7 +282,7 @@ namespace Device.USB {
         /// caller must free it.
         /// </summary>
         private IntPtr allocDescriptorRequestBuffer(ref UsbIoCtl.USB_DESCRIPTOR_REQUEST descriptorRequest) {
-            string doubleNullTerminatedString = new string('\0', 1000 / Marshal.SystemDefaultCharSize);
+            string doubleNullTerminatedString = new string('\0', DESCRIPTOR_REQUEST_BUFFER_SIZE / Marshal.SystemDefaultCharSize);
             IntPtr ptrDescriptorRequest = Marshal.StringToHGlobalAuto(doubleNullTerminatedString);
             Marshal.StructureToPtr(descriptorRequest, ptrDescriptorRequest, true);
             return (ptrDescriptorRequest);

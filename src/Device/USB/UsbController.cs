@@ -58,9 +58,9 @@ namespace Device.USB
             }
             else
             {
-                // 259 means interfaceIndex is past the last controller, so a caller stepping the
-                // index up from 0 can stop on NoDeviceException.
-                if (WinApi.GetLastError() == 259)  // ERROR_NO_MORE_ITEMS: Cannot get more USBHub (Normaly This will not happen!) 
+                // ERROR_NO_MORE_ITEMS means interfaceIndex is past the last controller, so a caller
+                // stepping the index up from 0 can stop on NoDeviceException.
+                if (WinApi.GetLastError() == WinError.ERROR_NO_MORE_ITEMS)
                 {
                     exception = new NoDeviceException("No More UsbController");
                 }
@@ -137,10 +137,10 @@ namespace Device.USB
         {
             string result = string.Empty;
             IntPtr hHub = WinApi.CreateFile(mDevicePath,
-                0x40000000u, // GENERIC_WRITE
-                0x00000002u, // FILE_SHARE_WRITE
+                WinApi.GENERIC_WRITE,
+                WinApi.FILE_SHARE_WRITE,
                 IntPtr.Zero, 
-                3, // OPEN_EXISTING
+                WinApi.OPEN_EXISTING,
                 0,
                 IntPtr.Zero);
             if (WinApi.isValidHandle(hHub))

@@ -26,10 +26,10 @@ namespace Device.USB
         {
 
             IntPtr hHub = WinApi.CreateFile(mDevicePath,
-                0x40000000u, // GENERIC_WRITE
-                0x00000002u, // FILE_SHARE_WRITE
+                WinApi.GENERIC_WRITE,
+                WinApi.FILE_SHARE_WRITE,
                 IntPtr.Zero, 
-                3, // OPEN_EXISTING
+                WinApi.OPEN_EXISTING,
                 0,
                 IntPtr.Zero);
             if (WinApi.isValidHandle(hHub))
