@@ -101,8 +101,7 @@ namespace Communication.Serial {
             NativeApi.WinApi.GetCommState(hComm, ref dcb);
 
             // SetCommState returns zero on failure.
-            bool ret = (NativeApi.WinApi.SetCommState(hComm, ref dcb) == 0) ? false : true;
-            if (!ret) {
+            if (NativeApi.WinApi.SetCommState(hComm, ref dcb) == 0) {
                 string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
                 close();
                 throw (new System.ApplicationException(message));

@@ -171,8 +171,7 @@ namespace Device.USB {
         private void enumerateInterfaceDescriptors(ref IntPtr ptrInterfaceDescriptor, int numberOfInterfaces) {
             mInterfaceDescriptor = new List<UsbSpec.USB_INTERFACE_DESCRIPTOR>();
             for (int i=0; i<numberOfInterfaces; i++) {
-                UsbSpec.USB_INTERFACE_DESCRIPTOR interfaceDescriptor = new UsbSpec.USB_INTERFACE_DESCRIPTOR();
-                interfaceDescriptor = (UsbSpec.USB_INTERFACE_DESCRIPTOR) Marshal.PtrToStructure(ptrInterfaceDescriptor, typeof(UsbSpec.USB_INTERFACE_DESCRIPTOR));
+                UsbSpec.USB_INTERFACE_DESCRIPTOR interfaceDescriptor = (UsbSpec.USB_INTERFACE_DESCRIPTOR) Marshal.PtrToStructure(ptrInterfaceDescriptor, typeof(UsbSpec.USB_INTERFACE_DESCRIPTOR));
                 mInterfaceDescriptor.Add(interfaceDescriptor);
                 ptrInterfaceDescriptor = (IntPtr)((long)ptrInterfaceDescriptor + Marshal.SizeOf(interfaceDescriptor));
 
@@ -191,8 +190,7 @@ namespace Device.USB {
         private void enumerateEndPointDescriptors(ref IntPtr ptrEndPointDescriptor, int numberOfEndPoints) {
             mEndpointDescriptor = new List<UsbSpec.USB_ENDPOINT_DESCRIPTOR>();
             for (int i=0; i<numberOfEndPoints; i++) {
-                UsbSpec.USB_ENDPOINT_DESCRIPTOR endPointDescriptor = new UsbSpec.USB_ENDPOINT_DESCRIPTOR();
-                endPointDescriptor = (UsbSpec.USB_ENDPOINT_DESCRIPTOR) Marshal.PtrToStructure(ptrEndPointDescriptor, typeof(UsbSpec.USB_ENDPOINT_DESCRIPTOR));
+                UsbSpec.USB_ENDPOINT_DESCRIPTOR endPointDescriptor = (UsbSpec.USB_ENDPOINT_DESCRIPTOR) Marshal.PtrToStructure(ptrEndPointDescriptor, typeof(UsbSpec.USB_ENDPOINT_DESCRIPTOR));
                 mEndpointDescriptor.Add(endPointDescriptor);
                 ptrEndPointDescriptor = (IntPtr)((long)ptrEndPointDescriptor + Marshal.SizeOf(endPointDescriptor) - 1);
             }
@@ -201,8 +199,7 @@ namespace Device.USB {
         private void enumerateHidDescriptors(ref IntPtr ptrHidDescriptor, int numberOfHidDescriptors) {
             mHidDescriptor = new List<HidApi.HID_DESCRIPTOR>();
             for (int i=0; i<numberOfHidDescriptors; i++) {
-                HidApi.HID_DESCRIPTOR hidDescriptor = new HidApi.HID_DESCRIPTOR();
-                hidDescriptor = (HidApi.HID_DESCRIPTOR) Marshal.PtrToStructure(ptrHidDescriptor, typeof(HidApi.HID_DESCRIPTOR));
+                HidApi.HID_DESCRIPTOR hidDescriptor = (HidApi.HID_DESCRIPTOR) Marshal.PtrToStructure(ptrHidDescriptor, typeof(HidApi.HID_DESCRIPTOR));
                 mHidDescriptor.Add(hidDescriptor);
                 ptrHidDescriptor = (IntPtr)((long)ptrHidDescriptor + Marshal.SizeOf(hidDescriptor));
             }

@@ -22,8 +22,7 @@ namespace Device.USB
         /// </summary>
         public UsbController(int interfaceIndex):base(interfaceIndex, null, null)
         {
-            IntPtr hDevInfo;
-            hDevInfo = NativeApi.SetupApi.SetupDiGetClassDevs(ref mGuid, null, IntPtr.Zero, 0x02 | 0x10); // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
+            IntPtr hDevInfo = NativeApi.SetupApi.SetupDiGetClassDevs(ref mGuid, null, IntPtr.Zero, 0x02 | 0x10); // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
             if (!NativeApi.WinApi.isValidHandle(hDevInfo))
             {
                 throw new Exception("Invalid Handle");

@@ -73,8 +73,7 @@ namespace SetConnection.TalvaVel.BtAdapter {
             return (string.Join(CONNECTION_STRING_SEPARATOR, substrs));
         }
         private string queryMacStrFromHid() {
-            string value = mUsbDevice.getStringFromStringDescriptor(STRING_DESCRIPTOR_MAC_INDEX);
-            return (value);
+            return (mUsbDevice.getStringFromStringDescriptor(STRING_DESCRIPTOR_MAC_INDEX));
         }
         private string queryMacStrFromSerial() {
             return (string.Empty);
