@@ -56,16 +56,11 @@ namespace Communication.Serial {
         public int read(ref byte[] buffer, int offset, int numberOfBytes) {
             int numberOfBytesRead = -1;
             byte[] reader = new byte[numberOfBytes];
-            if (NativeApi.WinApi.isValidHandle(hComm)) {
-                if (!NativeApi.WinApi.ReadFile(hComm, reader, numberOfBytes, ref numberOfBytesRead, IntPtr.Zero)) {
-                    string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
-                    throw (new System.ApplicationException(message));
-                }
-                Array.Copy(reader, 0, buffer, offset, numberOfBytesRead);
-            } else {
+            if (!NativeApi.WinApi.isValidHandle(hComm) || !NativeApi.WinApi.ReadFile(hComm, reader, numberOfBytes, ref numberOfBytesRead, IntPtr.Zero)) {
                 string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
                 throw (new System.ApplicationException(message));
             }
+            Array.Copy(reader, 0, buffer, offset, numberOfBytesRead);
             return (numberOfBytesRead);
         }
 
@@ -75,12 +70,7 @@ namespace Communication.Serial {
         /// </summary>
         public int write(byte[] buffer) {
             int numberOfBytesWritten = 0;
-            if (NativeApi.WinApi.isValidHandle(hComm)) {
-                if (!NativeApi.WinApi.WriteFile(hComm, buffer, buffer.Length, ref numberOfBytesWritten, IntPtr.Zero)) {
-                    string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
-                    throw (new System.ApplicationException(message));
-                }
-            } else {
+            if (!NativeApi.WinApi.isValidHandle(hComm) || !NativeApi.WinApi.WriteFile(hComm, buffer, buffer.Length, ref numberOfBytesWritten, IntPtr.Zero)) {
                 string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
                 throw (new System.ApplicationException(message));
             }
